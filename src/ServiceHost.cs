@@ -11,7 +11,6 @@ using Gemstone;
 using Gemstone.Configuration;
 using Gemstone.IO;
 using Gemstone.Data;
-using Gemstone.Data.Model;
 using Gemstone.StringExtensions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;

@@ -52,6 +52,37 @@ public class Settings : IDefineSettings, IHostServiceSettings
 
     #endregion
 
+    /// <summary>
+    /// Creates a new <see cref="Settings"/> holding each bound value, by property name, from the sections that
+    /// <see cref="DefineSettings"/> set up.
+    /// </summary>
+    public Settings()
+    {
+        HostService = s_systemSection.HostService;
+        SystemName = s_systemSection.SystemName;
+        DefaultInstallPath = s_systemSection.DefaultInstallPath;
+        InstallPathOverride = s_systemSection.InstallPathOverride;
+        AdditionalConfigApps = s_systemSection.AdditionalConfigApps;
+        ClearConfigurationCache = s_systemSection.ClearConfigurationCache;
+        ConfigurationCachePathOverride = s_systemSection.ConfigurationCachePathOverride;
+        LocalSiteName = s_systemSection.LocalSiteName;
+        FieldConnectionString = s_systemSection.FieldConnectionString;
+        PeerConnectionString = s_systemSection.PeerConnectionString;
+        ServiceStopTimeoutSeconds = s_systemSection.ServiceStopTimeoutSeconds;
+        ProcessKillTimeoutSeconds = s_systemSection.ProcessKillTimeoutSeconds;
+        ServiceStartTimeoutSeconds = s_systemSection.ServiceStartTimeoutSeconds;
+        SwitchRetrySeconds = s_systemSection.SwitchRetrySeconds;
+        ServiceControlEnabled = s_systemSection.ServiceControlEnabled;
+        DryRun = s_systemSection.DryRun;
+        ConnectionString = s_failoverSection.ConnectionString;
+        DataProviderString = s_failoverSection.DataProviderString;
+        SiteTableName = s_failoverSection.SiteTableName;
+        HistoryTableName = s_failoverSection.HistoryTableName;
+        PollIntervalMilliseconds = s_failoverSection.PollIntervalMilliseconds;
+        ConnectionLossWarningSeconds = s_failoverSection.ConnectionLossWarningSeconds;
+        ActiveSiteQueryOverride = s_failoverSection.ActiveSiteQueryOverride;
+    }
+
     public static void DefineSettings(Gemstone.Configuration.Settings settings, string settingsCategory)
     {
         // These sections are kept in static fields, so calling DefineSettings again replaces them
