@@ -1,7 +1,8 @@
 // Stand-in for the Windows service control manager, compiled in only off Windows, where
 // System.ServiceProcess.ServiceController throws PlatformNotSupportedException: only the members this
-// program calls. A service named N is installed when an executable file N is on PATH, and is running
-// while a process named N runs.
+// program calls. A service named N is installed when a file N is on PATH, starts by launching that file
+// (failing when it is not executable), and is running while a process named N runs.
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
@@ -46,7 +47,18 @@ public class ServiceController(string name) : IDisposable
     /// <summary>
     /// Launches the service's executable file.
     /// </summary>
-    public void Start() => Process.Start(new ProcessStartInfo(GetExecutablePath()) { UseShellExecute = false })!.Dispose();
+    /// <exception cref="InvalidOperationException">The file cannot be launched.</exception>
+    public void Start()
+    {
+        try
+        {
+            Process.Start(new ProcessStartInfo(GetExecutablePath()) { UseShellExecute = false })!.Dispose();
+        }
+        catch (Win32Exception ex)
+        {
+            throw new InvalidOperationException($"Cannot start service \"{name}\": {ex.Message}", ex);
+        }
+    }
 
     /// <summary>
     /// Asks each process of the service to end (SIGTERM).
@@ -86,8 +98,8 @@ public class ServiceController(string name) : IDisposable
         return (Environment.GetEnvironmentVariable("PATH") ?? "")
             .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
             .Select(folder => Path.Combine(folder, name))
-            .FirstOrDefault(file => File.Exists(file) && (File.GetUnixFileMode(file) & (UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute)) != 0)
-            ?? throw new InvalidOperationException($"Service \"{name}\" was not found: no executable file of that name is on PATH.");
+            .FirstOrDefault(File.Exists)
+            ?? throw new InvalidOperationException($"Service \"{name}\" was not found: no file of that name is on PATH.");
     }
 
     [DllImport("libc", SetLastError = true)]

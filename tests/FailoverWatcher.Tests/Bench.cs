@@ -73,11 +73,11 @@ public sealed class Bench : IDisposable
         "--DataProviderString", "AssemblyName=Microsoft.Data.Sqlite; ConnectionType=Microsoft.Data.Sqlite.SqliteConnection",
         "--ConnectionString", $"Data Source={Database}; Mode=ReadWrite; Pooling=False", "--PollIntervalMilliseconds", "100",
         "--SwitchRetrySeconds", "0", "--ConnectionLossWarningSeconds", "1", "--ServiceControlEnabled", "false", .. args
-    ]);
+    ], out _);
 
-    public static Settings Configure(string iniFile, string[] args)
+    public static Settings Configure(string iniFile, string[] args, out Gemstone.Configuration.Settings rootSettings)
     {
-        Gemstone.Configuration.Settings rootSettings = new() { INIFile = ConfigurationOperation.ReadWrite, SQLite = ConfigurationOperation.Disabled, INIFilePath = iniFile };
+        rootSettings = new() { INIFile = ConfigurationOperation.ReadWrite, SQLite = ConfigurationOperation.Disabled, INIFilePath = iniFile };
         Settings.DefineSettings(rootSettings, "System");
         DiagnosticsLogger.DefineSettings(rootSettings, "Diagnostics");
 

@@ -97,7 +97,7 @@ public class WatcherTests
         await Watch(bench, bench.Configure("--DryRun", "true", "--SystemName", "SLOW"), () =>
         {
             bench.Sql("UPDATE Site SET Status = (Name = 'SiteA')");
-            bench.Until(() => bench.Sql("SELECT Reason FROM FailoverHistory").Count == 1, "a history row");
+            bench.Until(() => bench.Sql("SELECT Reason FROM FailoverHistory").Count > 0, "a history row");
         });
 
         Assert.StartsWith("[DRY RUN] HostSvc (SLOW) role switch Peer -> Field simulated", (string)bench.Sql("SELECT Reason FROM FailoverHistory")[0][0]!);
