@@ -45,16 +45,21 @@ public class ProgramTests
 
     [Theory]
     [InlineData("Setting \"LocalSiteName\" is required", "--LocalSiteName", "")]
-    [InlineData("must differ", "--FieldConnectionString", " data source=PEER ")]
-    [InlineData("\"PollIntervalMilliseconds\" must be at least 100", "--PollIntervalMilliseconds", "99")]
+    [InlineData("Settings \"FieldConnectionString\" and \"PeerConnectionString\" must differ", "--FieldConnectionString", " data source=PEER ")]
+    [InlineData("Setting \"PollIntervalMilliseconds\" must be at least 100", "--PollIntervalMilliseconds", "99")]
     public void InvalidSettingsEndProgramWithExitCodeOne(string error, string name, string value)
     {
+        // The diagnostics log is written at once, where the console's queue may not be flushed before the exit
+        string logFile = Path.Combine(AppContext.BaseDirectory, "Logs", "FailoverWatcher.log");
+
+        if (File.Exists(logFile))
+            File.Delete(logFile);
+
         using Process program = StartProgram("--LocalSiteName", "SiteA", "--PeerConnectionString", "Data Source=peer", name, value);
-        string output = program.StandardOutput.ReadToEnd() + program.StandardError.ReadToEnd();
 
         Assert.True(program.WaitForExit(30000));
         Assert.Equal(1, program.ExitCode);
-        Assert.Contains(error, output);
+        Assert.Contains($"[Critical] FailoverWatcher.ServiceHost: Fatal failover watcher error: {error}", File.ReadAllText(logFile));
     }
 
     [Fact]
