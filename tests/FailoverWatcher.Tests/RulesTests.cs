@@ -1,3 +1,4 @@
+using ToolsCommon;
 using Xunit;
 
 namespace FailoverWatcher.Tests;
@@ -57,6 +58,14 @@ public class RulesTests
 
         settings.ConfigurationCachePathOverride = "/override";
         Assert.Equal("/override", updater.GetConfigurationCachePath());
+    }
+
+    [Fact]
+    public void InstallPathIsOverrideElseDefaultOffWindows()
+    {
+        using Bench bench = new();
+
+        Assert.Equal(bench.Folder, HostService.GetInstallPath(bench.Configure("--InstallPathOverride", " ", "--DefaultInstallPath", bench.Folder)));
     }
 
     [Fact]
