@@ -41,8 +41,8 @@ public sealed class DiagnosticsLoggerProvider : ILoggerProvider
 
     public DiagnosticsLoggerProvider()
     {
-        Directory.CreateDirectory(DiagnosticsLogger.LogPath);
-        m_writer = new StreamWriter(Path.Combine(DiagnosticsLogger.LogPath, $"{Assembly.GetEntryAssembly()?.GetName().Name}.log"), true) { AutoFlush = true };
+        string logPath = Directory.CreateDirectory(DiagnosticsLogger.LogPath).FullName;
+        m_writer = new StreamWriter(Path.Combine(logPath, $"{Assembly.GetEntryAssembly()?.GetName().Name}.log"), true) { AutoFlush = true };
     }
 
     public ILogger CreateLogger(string categoryName) => new FileLogger(this, categoryName);

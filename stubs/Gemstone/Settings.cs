@@ -79,7 +79,7 @@ public class Settings
 
     /// <summary>
     /// Writes every defined setting, with its description, to the INI file: the value the file already held,
-    /// else the default (else the bound value when <paramref name="saveBoundValues"/> is set).
+    /// else the default; with <paramref name="saveBoundValues"/>, a bound value goes before both.
     /// </summary>
     /// <param name="forceSave">Writes the file even when it already holds every setting.</param>
     /// <param name="saveBoundValues">Writes the bound values, command-line ones included, over the file's own.</param>
