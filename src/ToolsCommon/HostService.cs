@@ -19,7 +19,7 @@ public static class HostService
 
         if (OperatingSystem.IsWindows() && Registry.GetValue($@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\{settings.HostService}", "ImagePath", null) is string imagePath && !string.IsNullOrWhiteSpace(imagePath))
         {
-            // An image path may be quoted and followed by arguments, e.g., "C:\Program Files\openPDC\openPDC.exe" -arg
+            // An image path may be quoted and followed by arguments, e.g., "C:\Program Files\Host\Host.exe" -arg
             imagePath = Environment.ExpandEnvironmentVariables(imagePath.Trim());
             int exeEnd = imagePath.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
             string executable = imagePath.StartsWith('"') ? imagePath[1..].Split('"')[0] : exeEnd < 0 ? imagePath : imagePath[..(exeEnd + 4)];

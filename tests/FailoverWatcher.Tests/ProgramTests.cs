@@ -29,7 +29,7 @@ public class ProgramTests
         Settings settings = Bench.Configure(iniFile, ["--LocalSiteName", "SiteA", "--DryRun", "true"], out Gemstone.Configuration.Settings rootSettings);
 
         Assert.Equal(("IniSvc", "SiteA", 500, true), (settings.HostService, settings.LocalSiteName, settings.PollIntervalMilliseconds, settings.DryRun));
-        Assert.Equal(("openPDCManager", 30, true), (settings.AdditionalConfigApps, settings.ServiceStopTimeoutSeconds, settings.ServiceControlEnabled));
+        Assert.Equal((30, true), (settings.ServiceStopTimeoutSeconds, settings.ServiceControlEnabled));
         Assert.Equal("Site", settings.SiteTableName);
 
         rootSettings.Save(true, false);
