@@ -67,8 +67,13 @@ public class ServiceOperations(Settings settings, ILogger logger)
             try
             {
                 // 'Stop' throws InvalidOperationException when the service is already
-                // stopping (e.g., StopPending), so only issue it while the service is
-                // still running. WaitForStatus below blocks for the service to finish.
+                // stopping (StopPending) or still starting (StartPending), so a starting
+                // service is first waited on to reach Running, bounded by ServiceStartTimeoutSeconds
+                // (on timeout, control drops to the kill sweep), and the stop is only issued while
+                // the service is not already stopping. WaitForStatus below blocks for the service to finish.
+                if (initialStatus == ServiceControllerStatus.StartPending)
+                    controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(m_settings.ServiceStartTimeoutSeconds));
+
                 if (initialStatus != ServiceControllerStatus.StopPending)
                     controller.Stop();
 
